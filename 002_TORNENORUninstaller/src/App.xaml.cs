@@ -1,0 +1,9 @@
+using System.Windows;
+using TORNENOR.Shared.Logging;
+
+namespace TORNENOR.Uninstaller
+{
+    public partial class App : Application
+    {
+    }
+}
