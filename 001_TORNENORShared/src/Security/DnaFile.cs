@@ -29,6 +29,37 @@ public static class DnaFile
     /// </summary>
     public static DnaData? LerDnaUniversal(string pastaPath)
     {
+        var dict = LerDnaJson(pastaPath);
+        if (dict == null) return null;
+
+        string sign = TryGetString(dict, "sign");
+        string versaoLida = sign switch
+        {
+            DnaSignV3 => "v3",
+            DnaSignV2 => "v2",
+            "" => "v1",
+            _ => "unknown",
+        };
+
+        bool blacklist = TryGetBool(dict, "blacklist")
+            || string.Equals(TryGetString(dict, "status"), "BLACKLISTED", StringComparison.OrdinalIgnoreCase);
+
+        return new DnaData(
+            Id: TryGetString(dict, "id"),
+            Machine: TryGetString(dict, "machine"),
+            Email: TryGetString(dict, "email"),
+            Blacklist: blacklist,
+            Sign: sign,
+            VersaoLida: versaoLida
+        );
+    }
+
+    /// <summary>
+    /// JSON do DNA decodificado (cifrado v3 / Base64 legado), como dicionário.
+    /// Retorna null se arquivo inexistente ou corrompido.
+    /// </summary>
+    public static Dictionary<string, JsonElement>? LerDnaJson(string pastaPath)
+    {
         var arqPath = System.IO.Path.Combine(pastaPath, DnaFilename);
         if (!File.Exists(arqPath)) return null;
 
@@ -51,28 +82,7 @@ public static class DnaFile
                     Convert.FromBase64String(rawStr)));
             }
 
-            if (dict == null) return null;
-
-            string sign = TryGetString(dict, "sign");
-            string versaoLida = sign switch
-            {
-                DnaSignV3 => "v3",
-                DnaSignV2 => "v2",
-                "" => "v1",
-                _ => "unknown",
-            };
-
-            bool blacklist = TryGetBool(dict, "blacklist")
-                || string.Equals(TryGetString(dict, "status"), "BLACKLISTED", StringComparison.OrdinalIgnoreCase);
-
-            return new DnaData(
-                Id: TryGetString(dict, "id"),
-                Machine: TryGetString(dict, "machine"),
-                Email: TryGetString(dict, "email"),
-                Blacklist: blacklist,
-                Sign: sign,
-                VersaoLida: versaoLida
-            );
+            return dict;
         }
         catch
         {
