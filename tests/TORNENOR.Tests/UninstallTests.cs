@@ -119,6 +119,23 @@ public class UninstallTests
     }
 
     [Fact]
+    public void SemPastaDeDadosUtilizavel_NenhumaInstalacao()
+    {
+        var arquivo = Path.Combine(_raiz, "arquivo");
+        File.WriteAllText(arquivo, "x");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(arquivo, "data"));
+        try { Assert.False(new UninstallLogic().LocalizouHwid()); }
+        finally { TestEnv.Init(); }
+    }
+
+    [Fact]
+    public void EncerrarGerenciador_SemProcessoEmExecucao()
+    {
+        _logic.EncerrarGerenciador();
+        Assert.Equal(["Gerenciador nao estava em execucao."], _log);
+    }
+
+    [Fact]
     public void AutoExclusao_ForaDeSelbeRelSystemEPulada()
     {
         _logic.AgendarAutoExclusao();
