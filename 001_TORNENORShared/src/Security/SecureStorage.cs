@@ -17,8 +17,9 @@ public static class SecureStorage
     public static List<Dictionary<string, JsonElement>> ListAllVaultsData()
     {
         var result = new List<Dictionary<string, JsonElement>>();
-        if (!Directory.Exists(VaultsDir)) return result;
-        foreach (var arq in Directory.EnumerateFiles(VaultsDir, "*.dat"))
+        var dir = VaultsDir;
+        if (!Directory.Exists(dir)) return result;
+        foreach (var arq in Directory.EnumerateFiles(dir, "*.dat"))
         {
             try
             {

@@ -12,8 +12,9 @@ public static class StealthDrm
     /// <summary>Apaga todos os cofres (*.dat de "cofres").</summary>
     public static void LimparTodosTokens()
     {
-        if (!Directory.Exists(SecureStorage.VaultsDir)) return;
-        foreach (var arq in Directory.EnumerateFiles(SecureStorage.VaultsDir, "*.dat"))
+        var dir = SecureStorage.VaultsDir;
+        if (!Directory.Exists(dir)) return;
+        foreach (var arq in Directory.EnumerateFiles(dir, "*.dat"))
         {
             WindowsApi.SetNormal(arq);
             File.Delete(arq);
