@@ -48,6 +48,13 @@ public class SharedTests
         Assert.True(File.Exists(Path.Combine(raiz, "Scenery", "PP08", "PP08.bgl")));
         Assert.True(File.Exists(Path.Combine(raiz, "Scenery", "pp40.xml")));
         Assert.Equal(0, MarksProcessor.ProcessarPastasMarks(Path.Combine(raiz, "nada"), MarksProcessor.Modo.MSFS2024));
+
+        // Marcador dentro de outro marcador: os dois mudam de nome, nos dois sentidos.
+        Directory.CreateDirectory(Path.Combine(raiz, "Scenery", "PP08", "PP40"));
+        Assert.Equal(4, MarksProcessor.ProcessarPastasMarks(raiz, MarksProcessor.Modo.MSFS2024));
+        Assert.True(Directory.Exists(Path.Combine(raiz, "Scenery", "PP08_FS20", "PP40_FS20")));
+        Assert.Equal(4, MarksProcessor.ProcessarPastasMarks(raiz, MarksProcessor.Modo.MSFS2020));
+        Assert.True(Directory.Exists(Path.Combine(raiz, "Scenery", "PP08", "PP40")));
     }
 
     [Fact]
@@ -147,5 +154,7 @@ public class SharedTests
         File.WriteAllText(AppPaths.GetCachePath(), "{ corrompido");
         Assert.Empty(UserCache.LoadAll());
         Assert.Equal("0.0.0", UserCache.GetLastVersionSeen());
+        Assert.False(UserCache.SetLastVersionSeen("2.0.2"));
+        Assert.Equal("{ corrompido", File.ReadAllText(AppPaths.GetCachePath()));
     }
 }

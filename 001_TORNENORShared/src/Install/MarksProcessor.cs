@@ -61,10 +61,12 @@ namespace TORNENOR.Shared.Install
 
             if (tarefas.Count == 0) return 0;
 
-            // File renames run before folder renames. Renaming a folder first would change the
-            // paths of files collected inside it, and their moves would fail.
+            // File renames run before folder renames, and deeper folders before the folders that
+            // hold them. Renaming a folder first would change the paths of what was collected
+            // inside it, and their moves would fail.
             var tarefasOrdenadas = tarefas
                 .OrderBy(t => t.tipo.Contains("Arquivo") ? 0 : 1)
+                .ThenByDescending(t => t.origem.Length)
                 .ToList();
 
             int processados = 0;

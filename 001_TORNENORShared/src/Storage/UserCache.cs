@@ -19,8 +19,12 @@ public static class UserCache
     private static readonly object _cacheLock = new();
 
     /// <summary>Carrega o cache como dicionario generico de JsonElement.</summary>
-    public static Dictionary<string, JsonElement> LoadAll()
+    public static Dictionary<string, JsonElement> LoadAll() => LoadAll(out _);
+
+    /// <summary>lido = false quando o arquivo existe mas nao pode ser lido: os setters nao gravam por cima dele.</summary>
+    private static Dictionary<string, JsonElement> LoadAll(out bool lido)
     {
+        lido = true;
         var path = AppPaths.GetCachePath();
         if (!File.Exists(path))
             return new Dictionary<string, JsonElement>();
@@ -31,6 +35,7 @@ public static class UserCache
         }
         catch
         {
+            lido = false;
             return new();
         }
     }
@@ -66,7 +71,8 @@ public static class UserCache
             return false;
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             var map = GetSymlinkMap(d);
             map[idPasta] = JsonSerializer.SerializeToElement(new Dictionary<string, string>
             {
@@ -158,7 +164,8 @@ public static class UserCache
 
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["last_version_seen"] = JsonSerializer.SerializeToElement(versao);
             return SaveAll(d);
         }
@@ -179,7 +186,8 @@ public static class UserCache
     {
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["reval_tray_pendente"] = JsonSerializer.SerializeToElement(pendente);
             return SaveAll(d);
         }
@@ -200,7 +208,8 @@ public static class UserCache
     {
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["aviso_tray_oculto"] = JsonSerializer.SerializeToElement(oculto);
             return SaveAll(d);
         }
@@ -223,7 +232,8 @@ public static class UserCache
     {
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["app_update_adiado_count"] = JsonSerializer.SerializeToElement(count);
             return SaveAll(d);
         }
@@ -247,7 +257,8 @@ public static class UserCache
     {
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["app_update_versao_alvo"] = JsonSerializer.SerializeToElement(versao ?? string.Empty);
             return SaveAll(d);
         }
@@ -271,7 +282,8 @@ public static class UserCache
     {
         lock (_cacheLock)
         {
-            var d = LoadAll();
+            var d = LoadAll(out var lido);
+            if (!lido) return false;
             d["tray_boot_reval_data"] = JsonSerializer.SerializeToElement(data ?? string.Empty);
             return SaveAll(d);
         }

@@ -383,14 +383,16 @@ public sealed class UninstallLogic
             }
             var bat = Path.Combine(Path.GetTempPath(), "tornenor_final_cleanup.bat");
             // Loop de retentativa enquanto o processo desinstalador segura arquivos.
-            // Remove a pasta (e tudo dentro); se ainda não acabou, espera 2s e tenta de novo
-            // (cobre o intervalo do fechamento do app).
+            // Remove a pasta (e tudo dentro); se ainda não acabou, espera 2s e tenta de novo, até
+            // 30 vezes (cobre o intervalo do fechamento do app sem ficar preso num arquivo travado).
             var script = "@echo off"
                        + "\r\ncd /d %TEMP%"
                        + "\r\ntimeout /t 3 /nobreak >nul 2>&1"
+                       + "\r\nset tentativas=0"
                        + "\r\n:loop"
                        + "\r\nrd /S /Q \"" + dir + "\" >nul 2>&1"
-                       + "\r\nif exist \"" + dir + "\" ("
+                       + "\r\nset /a tentativas+=1"
+                       + "\r\nif exist \"" + dir + "\" if %tentativas% lss 30 ("
                        + "\r\n    timeout /t 2 /nobreak >nul 2>&1"
                        + "\r\n    goto loop"
                        + "\r\n)"
