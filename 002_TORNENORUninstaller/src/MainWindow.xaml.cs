@@ -11,7 +11,7 @@ namespace TORNENOR.Uninstaller
     public partial class MainWindow : Window
     {
         private readonly UninstallLogic _logic = new UninstallLogic();
-        private System.Collections.Generic.List<UninstallLogic.Cenario> _cenarios = new System.Collections.Generic.List<UninstallLogic.Cenario>();
+        private List<UninstallLogic.Cenario> _cenarios = new List<UninstallLogic.Cenario>();
         private bool _removendo = false;
         private bool _concluido = false;
         private bool _finalizando = false;

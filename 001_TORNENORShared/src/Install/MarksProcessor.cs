@@ -70,12 +70,8 @@ namespace TORNENOR.Shared.Install
                 .ToList();
 
             int processados = 0;
-            foreach (var t in tarefasOrdenadas)
+            foreach (var (origem, destino, tipo) in tarefasOrdenadas)
             {
-                var origem = t.origem;
-                var destino = t.destino;
-                var tipo = t.tipo;
-
                 try
                 {
                     // Move throws if the destination exists, so any existing copy is deleted
@@ -159,8 +155,8 @@ namespace TORNENOR.Shared.Install
                     {
                         // The slice is taken from the original name, so its casing survives.
                         // "PP08_fs20.bgl" becomes "PP08.bgl".
-                        var baseRestauradoUpper = baseNome[..^Suffix.Length];
-                        var destino = Path.Combine(pai, baseRestauradoUpper + ext);
+                        var baseRestaurado = baseNome[..^Suffix.Length];
+                        var destino = Path.Combine(pai, baseRestaurado + ext);
                         tarefas.Add((caminhoArquivo, destino, "Restaurar Arquivo"));
                     }
                 }

@@ -60,7 +60,7 @@ public static class DnaFile
     /// </summary>
     public static Dictionary<string, JsonElement>? LerDnaJson(string pastaPath)
     {
-        var arqPath = System.IO.Path.Combine(pastaPath, DnaFilename);
+        var arqPath = Path.Combine(pastaPath, DnaFilename);
         if (!File.Exists(arqPath)) return null;
 
         try
@@ -97,7 +97,7 @@ public static class DnaFile
     /// </summary>
     public static bool GravarDnaV3(string pastaPath, string idPasta, string machineGuid, string email, bool blacklist = false, string? preservarMtimeDe = null)
     {
-        var arqPath = System.IO.Path.Combine(pastaPath, DnaFilename);
+        var arqPath = Path.Combine(pastaPath, DnaFilename);
 
         // Preserva o LastWriteTime do DNA (ou de um DNA anterior passado em preservarMtimeDe)
         // através da regravação do arquivo.
@@ -124,7 +124,7 @@ public static class DnaFile
 
         // Remove ReadOnly|Hidden|System do arquivo existente para permitir a regravação.
         if (File.Exists(arqPath))
-            TORNENOR.Shared.Native.WindowsApi.SetNormal(arqPath);
+            WindowsApi.SetNormal(arqPath);
 
         try
         {
@@ -144,7 +144,7 @@ public static class DnaFile
         }
 
         // Re-aplica os atributos Hidden|System depois de gravar o conteúdo.
-        TORNENOR.Shared.Native.WindowsApi.SetHiddenSystem(arqPath);
+        WindowsApi.SetHiddenSystem(arqPath);
 
         return true;
     }
