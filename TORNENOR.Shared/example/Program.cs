@@ -4,7 +4,7 @@ using TORNENOR.Shared.Install;
 using TORNENOR.Shared.Native;
 using TORNENOR.Shared.Security;
 
-// Uso: dotnet run --project 001_TORNENORShared/example -- <pasta> <2020|2024>
+// Uso: dotnet run --project TORNENOR.Shared/example -- <pasta> <2020|2024>
 if (args.Length < 2)
 {
     Console.WriteLine("Uso: <pasta> <2020|2024>");
